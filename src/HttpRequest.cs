@@ -49,6 +49,8 @@ namespace com.ixnevia.net
             // fetch returns at once; the callback runs later on a pool thread.
             Task.Run(()=> {
                 string result = "";
+                // set once the answer is read, so an exception from the callback is not reported again
+                bool answered = false;
                 try
                 {
                     WebRequest request = WebRequest.Create(url);
@@ -71,9 +73,10 @@ namespace com.ixnevia.net
                                 }
                             }
                     }
+                    answered = true;
                     callback(true, new { code = (int)statusCode, body = result });
                 }
-                catch (WebException ex)
+                catch (WebException ex) when (!answered)
                 {
                     // For error statuses such as 404 the exception carries the response; when no
                     // response arrived it is null.
@@ -83,7 +86,7 @@ namespace com.ixnevia.net
                         invokeError(callback, ex.ToString());
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!answered)
                 {
                     invokeError(callback, ex.ToString());
                 }
@@ -116,11 +119,12 @@ namespace com.ixnevia.net
 
         /// <summary>
         /// Returns false when there is no response or reading it fails, so the caller falls back to
-        /// invokeError. A throwing callback also yields false, so the callback is then invoked a
-        /// second time.
+        /// invokeError. An exception from the callback is not caught here, so the callback is not
+        /// invoked a second time.
         /// </summary>
         static bool ReportError(HttpWebResponse respose, Action<object, object> callback)
         {
+            bool answered = false;
             try {
                 if (respose == null)
                     return false;
@@ -134,8 +138,9 @@ namespace com.ixnevia.net
                     }
                 }
 
+                answered = true;
                 callback(true, new { code = (int)respose.StatusCode, body = responseBody });
-            } catch {
+            } catch when (!answered) {
                 return false;
             }
 

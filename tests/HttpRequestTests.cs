@@ -101,16 +101,16 @@ namespace com.ixnevia.net.tests
         }
 
         [Fact]
-        public void CallbackThatThrows_IsCalledAgainWithError()
+        public void CallbackThatThrowsOnError_IsCalledAgainWithUnknownError()
         {
             int calls = 0;
-            var (success, result) = Fetch(url, null, () => {
+            var (success, result) = Fetch("http://127.0.0.1:" + FreePort() + "/", null, () => {
                 if (++calls == 1)
                     throw new InvalidOperationException("callback failed");
             });
             Assert.Equal(2, calls);
             Assert.False(success);
-            Assert.NotEmpty((string)result["error"]);
+            Assert.Equal("Unknown error", (string)result["error"]);
         }
     }
 }
