@@ -122,15 +122,15 @@ namespace com.ixnevia.net
         /// invokeError. An exception from the callback is not caught here, so the callback is not
         /// invoked a second time.
         /// </summary>
-        static bool ReportError(HttpWebResponse respose, Action<object, object> callback)
+        static bool ReportError(HttpWebResponse response, Action<object, object> callback)
         {
             bool answered = false;
             try {
-                if (respose == null)
+                if (response == null)
                     return false;
 
                 string responseBody = "";
-                using (var s = respose.GetResponseStream())
+                using (var s = response.GetResponseStream())
                 {
                     using (var sr = new StreamReader(s))
                     {
@@ -139,7 +139,7 @@ namespace com.ixnevia.net
                 }
 
                 answered = true;
-                callback(true, new { code = (int)respose.StatusCode, body = responseBody });
+                callback(true, new { code = (int)response.StatusCode, body = responseBody });
             } catch when (!answered) {
                 return false;
             }
