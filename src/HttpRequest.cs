@@ -162,7 +162,7 @@ namespace com.ixnevia.net
                     // Setting each header separately means a rejected one is logged and skipped
                     // while the rest still apply.
                     try {
-                        request.Headers.Set(header.Key.ToString(), header.Value.ToString());
+                        request.Headers.Set(header.Key, header.Value.ToString());
                     } catch (Exception ex) {
                         Console.WriteLine("HttpRequest: Set Header error {0}: {1}", header.ToString(), ex.ToString());
                     }
