@@ -20,7 +20,7 @@ namespace com.ixnevia.net
     {
         // request timeout. This interval is defined so we can wait long enough for fetch, however
         // in case of a disaster request still exits with a error
-        private const long kRequestTimeoutInMilliseconds          = 5 * 60 * 1000; // 5 minutes;
+        private const long kRequestTimeoutInMilliseconds          = 5 * 60 * kSecondInMilliseconds; // 5 minutes;
         
         // One second in milliseconds
         private const long kSecondInMilliseconds                  = 1000;
